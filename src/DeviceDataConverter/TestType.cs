@@ -1,5 +1,3 @@
-using DALTATRO_BT_BatteryTester;
-using BatteryTester_BT1100hd.DeviceManagement;
 using System;
 using System.Collections.Generic;
 using System.Linq;
