@@ -1,8 +1,9 @@
 // Stand-in for System.IO.Ports.SerialPort, compiled into the program only when it is not built on
 // Windows: Mono's SerialPort can open no USB serial port here and never raises DataReceived.
-// The port name is "host:port" of a TCP endpoint on this machine, as the tester stand-in
-// (stubs/TesterStandIn) lists it; Open connects to it. While the port is open, one background
-// thread raises DataReceived whenever bytes are waiting and a handler is attached.
+// The port "COM<n>" is the TCP port n on this machine's loopback address, where the tester
+// stand-in (stubs/TesterStandIn) listens; Open connects to it. While the port is open, one
+// background thread raises DataReceived whenever bytes are waiting and a handler is attached.
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -37,13 +38,13 @@ namespace System.IO.Ports
 
         public void Open()
         {
-            int iColon = portName.LastIndexOf(':');
             int iPort;
-            if (iColon < 0 || !Int32.TryParse(portName.Substring(iColon + 1), out iPort))
+            if (!portName.StartsWith("COM") || !Int32.TryParse(portName.Substring(3), out iPort))
                 throw new IOException("The port '" + portName + "' does not exist.");
             try
             {
-                client = new TcpClient(portName.Substring(0, iColon), iPort);
+                client = new TcpClient();
+                client.Connect(IPAddress.Loopback, iPort);
             }
             catch (SocketException ex)
             {
