@@ -42,8 +42,8 @@ namespace BatteryTester_BT1100hd
         public static string sLANDAREN_BT2400_PID;
         public static string sLANDAREN_BT2400_VID;
 
-        public static string sLANDAREN_BT1100HD_PID;
-        public static string sLANDAREN_BT1100HD_VID;
+        public static string sLANDAREN_BT1100HD_PID = LANDAREN_STANDARD_PID.ToString("X4");
+        public static string sLANDAREN_BT1100HD_VID = LANDAREN_STANDARD_VID.ToString("X4");
 
 
         //boot-loader device info
@@ -56,7 +56,7 @@ namespace BatteryTester_BT1100hd
          * Device code, device string, company info
         */
         // product pattern
-        public static string LANDAREN_PRODUCT_CODE_PATTERN { get; internal set; } = @"BT1100HD\d{1}0{1}2239..30\d{2}3409[A-Z0-9]{2}[A-Z0-9]{12}";
+        public static string LANDAREN_PRODUCT_CODE_PATTERN { get; internal set; } = @"(BT1100HD)(\d{1}0{1})2239..30\d{2}3409[A-Z0-9]{2}[A-Z0-9]{12}";
         public static string MASH_NAME = Properties.Settings.Default._MASH_String;
         public const string DEVICE_NAME = "BT1100HD";
 
