@@ -23,6 +23,11 @@ namespace BatteryTester_BT1100hd.Tests
         public ReportTests()
         {
             Constance.CONNECT_DEVICE = "BT1100HD";
+            ClearStored();
+        }
+
+        internal static void ClearStored()
+        {
             foreach (TestType type in TestType.dicRepresentTypeFor2400.Values)
                 File.Delete(StoredPath(type));
         }
@@ -50,7 +55,13 @@ namespace BatteryTester_BT1100hd.Tests
 
         static string Cell(string sRow, string sColumn)
         {
-            return Regex.Match(sRow, "<td class=\"" + sColumn + "\">([^<]*)</td>").Groups[1].Value;
+            return Cells(sRow, sColumn)[0];
+        }
+
+        // The values of one column, top to bottom.
+        internal static string[] Cells(string sHtml, string sColumn)
+        {
+            return Regex.Matches(sHtml, "<td class=\"" + sColumn + "\">([^<]*)</td>").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
         }
 
         [Fact]
