@@ -73,26 +73,17 @@ namespace BatteryTester_BT1100hd
         {
             ManualResetEvent done = new ManualResetEvent(false);
             bool bSaved = false;
+            void end(string sMessage, bool bOk)
+            {
+                if (done.WaitOne(0)) return;
+                bSaved = bOk;
+                Console.WriteLine(sMessage);
+                done.Set();
+            }
             command.didReceivedProgressDate += (iPercent) => Console.WriteLine(iPercent + "%");
-            command.didEndReceivedDate += (bStatus) =>
-            {
-                if (done.WaitOne(0)) return;
-                bSaved = bStatus;
-                Console.WriteLine("The test records are saved.");
-                done.Set();
-            };
-            command.didEmptyReceivedDate += () =>
-            {
-                if (done.WaitOne(0)) return;
-                Console.WriteLine("The tester holds no records.");
-                done.Set();
-            };
-            command.didErrorReceivedDate += () =>
-            {
-                if (done.WaitOne(0)) return;
-                Console.WriteLine("The download failed.");
-                done.Set();
-            };
+            command.didEndReceivedDate += (bStatus) => end("The test records are saved.", bStatus);
+            command.didEmptyReceivedDate += () => end("The tester holds no records.", false);
+            command.didErrorReceivedDate += () => end("The download failed.", false);
             command.getDeviceTestData();
             done.WaitOne();
             return bSaved;
