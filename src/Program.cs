@@ -37,6 +37,7 @@ namespace BatteryTester_BT1100hd
                 case "import":
                     if (args.Length != 2)
                         break;
+                    TestType.didProcessImportData += (iPercent) => Console.WriteLine(iPercent + "%");
                     string sResult = TestType.importReportByString(args[1]);
                     Console.WriteLine(sResult);
                     return sResult == "SUCCEED" ? 0 : 1;
