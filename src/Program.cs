@@ -37,7 +37,7 @@ namespace BatteryTester_BT1100hd
                 case "import":
                     if (args.Length != 2)
                         break;
-                    TestType.didProcessImportData += (iPercent) => Console.WriteLine(iPercent + "%");
+                    TestType.didProcessImportData += printProgress;
                     string sResult = TestType.importReportByString(args[1]);
                     Console.WriteLine(sResult);
                     return sResult == "SUCCEED" ? 0 : 1;
@@ -81,7 +81,7 @@ namespace BatteryTester_BT1100hd
                 Console.WriteLine(sMessage);
                 done.Set();
             }
-            command.didReceivedProgressDate += (iPercent) => Console.WriteLine(iPercent + "%");
+            command.didReceivedProgressDate += printProgress;
             command.didEndReceivedDate += (bStatus) => end("The test records are saved.", bStatus);
             command.didEmptyReceivedDate += () => end("The tester holds no records.", false);
             command.didErrorReceivedDate += () => end("The download failed.", false);
@@ -90,12 +90,18 @@ namespace BatteryTester_BT1100hd
             return bSaved;
         }
 
+        // The progress of download, update and import, one percent a line.
+        static void printProgress(int iPercent)
+        {
+            Console.WriteLine(iPercent + "%");
+        }
+
         static bool update(Command command, string sFirmwarePath)
         {
             try
             {
                 command.doBootLoader();
-                command.RewriteFlash((iPercent) => Console.WriteLine(iPercent + "%"), 0, sFirmwarePath);
+                command.RewriteFlash(printProgress, 0, sFirmwarePath);
                 Console.WriteLine("The firmware is updated.");
                 return true;
             }
