@@ -339,8 +339,9 @@ namespace BatteryTester_BT1100hd.DeviceCommand
         private List<string> ScanComNamesByPIDVID(string PID, string VID)
         {
             var comList = new List<string>();
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity"))
             foreach (ManagementObject queryObj in searcher.Get())
+            using (queryObj)
             {
                 if (queryObj["Caption"] != null)
                 {
@@ -390,13 +391,15 @@ namespace BatteryTester_BT1100hd.DeviceCommand
                     objPort.Write(ERASE_DEVICE_DATA_COMMAND);
                     objPort.ReadTimeout = 2000;
                     string str = objPort.ReadExisting();
-                    // This polls every 500 ms until the newest chunk ends in '\r'. Each read
-                    // replaces str, so only the latest chunk is tested, and the method does not
-                    // return until such a chunk arrives.
-                    while (str.Length == 0 || !(str.Last().Equals('\r')))
+                    // This polls every 500 ms until the reply holds a '\r'. ReadTimeout does not
+                    // bound ReadExisting, so after timeoutTime seconds without one the erase fails.
+                    startTiming = DateTime.Now;
+                    while (str.Length == 0 || !str.Contains('\r'))
                     {
+                        if ((DateTime.Now - startTiming).TotalSeconds >= timeoutTime)
+                            throw new System.IO.IOException("device does not answer the erase command");
                         Thread.Sleep(500);
-                        str = objPort.ReadExisting();
+                        str += objPort.ReadExisting();
                     }
                     objPort.Close();
 
@@ -411,6 +414,8 @@ namespace BatteryTester_BT1100hd.DeviceCommand
             catch (System.IO.IOException e)
             {
                 Logger.e(e.Message);
+                if (objPort != null && objPort.IsOpen)
+                    objPort.Close();
                 return false;
             }
             catch (Exception ex)
@@ -421,7 +426,7 @@ namespace BatteryTester_BT1100hd.DeviceCommand
             }
         }
 
-        protected void Convert2HTMLAndSave(string sCSVString)
+        protected bool Convert2HTMLAndSave(string sCSVString)
         {
             try
             {
@@ -543,11 +548,13 @@ namespace BatteryTester_BT1100hd.DeviceCommand
                     if (html.Value != "")
                         TestType.dicRepresentTypeFor2400[html.Key].saveReportToFile(sHtml);
                 }
+                return true;
             }
             catch (Exception e)
             {
                 didErrorReceivedDate();
                 Logger.e(e.ToString());
+                return false;
             }
         }
 
@@ -572,8 +579,8 @@ namespace BatteryTester_BT1100hd.DeviceCommand
                 {
                     // The file is loaded as a Bitmap and written back out, rather than copied byte
                     // for byte.
-                    System.Drawing.Bitmap image = new System.Drawing.Bitmap(filename.FullName);
-                    image.Save(filpath);
+                    using (System.Drawing.Bitmap image = new System.Drawing.Bitmap(filename.FullName))
+                        image.Save(filpath);
                 }
             }
 
@@ -591,11 +598,15 @@ namespace BatteryTester_BT1100hd.DeviceCommand
             {
                 int count = 0;
                 bool bIsReceive = false;
-                while (bIsReceive == false)
+                startTiming = DateTime.Now;
+                // The wait also ends once no text has arrived for timeoutTime seconds; the error
+                // branch below then closes the port.
+                while (bIsReceive == false && (DateTime.Now - startTiming).TotalSeconds < timeoutTime)
                 {
-                    startTiming = DateTime.Now;
                     isStartTransmission = true;
                     string str = objPort.ReadExisting();
+                    if (str.Length > 0)
+                        startTiming = DateTime.Now;
                     sReceiveString += str;
 
                     Console.WriteLine("目前資料為:" + sReceiveString);
@@ -614,8 +625,8 @@ namespace BatteryTester_BT1100hd.DeviceCommand
                         // "ab3\rR1\rR2\rR3\r" gives 5 pieces, so 3 records.
                         int progressCount = sReceiveString.Split('\r').Length - 2;
 
-                        // Only an exact match ends the wait. Until then the handler keeps polling
-                        // every 100 ms on the serial event thread.
+                        // Only an exact match ends the wait with the records. Until then the
+                        // handler keeps polling every 100 ms on the serial event thread.
                         if (count == progressCount)
                             bIsReceive = true;
                         else
@@ -661,9 +672,7 @@ namespace BatteryTester_BT1100hd.DeviceCommand
                             // event fires instead of conversion.
                             if (count > 0)
                             {
-                                Convert2HTMLAndSave(sReceiveString);
-
-                                if (didEndReceivedDate != null)
+                                if (Convert2HTMLAndSave(sReceiveString) && didEndReceivedDate != null)
                                     didEndReceivedDate(true);
                             }
                             else
@@ -679,7 +688,7 @@ namespace BatteryTester_BT1100hd.DeviceCommand
                 }
                 else
                 {
-                    Logger.e("持續2秒都等不到回傳訊息");
+                    Logger.e("持續" + timeoutTime + "秒都等不到回傳訊息");
                     
                     try
                     {

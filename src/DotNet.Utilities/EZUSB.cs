@@ -21,8 +21,9 @@ namespace DotNet.Utilities
         {
             string sIdPart = string.Format("VID_{0:X4}&PID_{1:X4}", vendorId, productId);
             List<PnPEntityInfo> devices = new List<PnPEntityInfo>();
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity"))
             foreach (ManagementObject queryObj in searcher.Get())
+            using (queryObj)
             {
                 if (queryObj["DeviceID"] != null && queryObj["DeviceID"].ToString().Contains(sIdPart))
                 {

@@ -3,13 +3,14 @@
 // The Plug and Play entities are the lines "DeviceID|Caption" of the text file named by the
 // environment variable PNP_ENTITY_LIST, else pnp-entities.txt in the temp folder; a missing file
 // is an empty list. Only "SELECT * FROM Win32_PnPEntity" is ever asked, so the query is not parsed.
+// The searcher and its objects hold no handles here, so Dispose has nothing to release.
 using System;
 using System.Collections.Generic;
 using System.IO;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         public ManagementObjectSearcher(string scope, string queryString)
         {
@@ -32,9 +33,13 @@ namespace System.Management
             }
             return entities;
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly string deviceId;
         private readonly string caption;
@@ -58,6 +63,10 @@ namespace System.Management
                     default: return null;
                 }
             }
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using BatteryTester_BT1100hd.DeviceCommand;
 using BatteryTester_BT1100hd.DeviceDataConverter;
 using TesterStandIn;
@@ -112,7 +115,7 @@ namespace BatteryTester_BT1100hd.Tests
         }
 
         [Fact]
-        public void DownloadOfARecordWithoutADigitTypeFails()
+        public void DownloadOfARecordWithoutADigitTypeOrThatStopsMidwayFails()
         {
             StartTester(Tester.DEFAULT_IDENTIFICATION, "X" + BATTERY.Substring(1));
             Command command = new Command();
@@ -120,6 +123,16 @@ namespace BatteryTester_BT1100hd.Tests
 
             Assert.Equal("error", Download(command, new List<int>()));
             Assert.False(File.Exists(ReportTests.StoredPath(TestType.batteryTestFor2400)));
+            tester.Stop();
+            Command.sComPortName = null;
+
+            // The tester is unplugged once the first progress is shown: the download ends in an
+            // error after Command's 10 s without new text.
+            StartTester(Tester.DEFAULT_IDENTIFICATION, BATTERY, SYSTEM, IN_VEHICLE);
+            command = new Command();
+            Assert.True(command.isDeviceAvailable());
+            command.didReceivedProgressDate += (iPercent) => tester.Stop();
+            Assert.Equal("error", Download(command, new List<int>()));
         }
 
         [Fact]
@@ -132,6 +145,15 @@ namespace BatteryTester_BT1100hd.Tests
             Assert.True(command.doEraseDeviceData());
 
             Assert.Equal("empty", Download(command, new List<int>()));
+
+            // A port that takes the command and never answers: the erase fails after 10 s.
+            TcpListener silentPort = new TcpListener(IPAddress.Loopback, 0);
+            silentPort.Start();
+            Command.sComPortName = "COM" + ((IPEndPoint)silentPort.LocalEndpoint).Port;
+            Task<bool> erase = Task.Run(() => command.doEraseDeviceData());
+            Assert.True(erase.Wait(20000));
+            Assert.False(erase.Result);
+            silentPort.Stop();
         }
 
         [Fact]
