@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Security;
 using System.Security.Permissions;
@@ -371,7 +372,7 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
                                     "</tr>)";
             GC.Collect();
 
-            sExistsHtml = Regex.Replace(sExistsHtml, strExistsHtml, sBuilder.ToString());
+            sExistsHtml = Regex.Replace(sExistsHtml, strExistsHtml, sBuilder.ToString().Replace("$", "$$"));
 
             string sMatchPattern = "<td>(\\d){4}</td>";
             Regex sRegex = new Regex(sMatchPattern, RegexOptions.IgnoreCase);
@@ -465,7 +466,7 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
             string exExistsPattern = "(<tr id=\".{4}\">" +
                                     ".*" +
                                     "</tr>)";
-            sExistsHtml = Regex.Replace(sExistsHtml, exExistsPattern, strAppendResorted);
+            sExistsHtml = Regex.Replace(sExistsHtml, exExistsPattern, strAppendResorted.Replace("$", "$$"));
 
             return sExistsHtml;
         }
@@ -607,7 +608,7 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
                                                      "</tr>)";
                     // Puts the new rows in front of the first numbered row, and "$1" re-inserts
                     // the whole existing block after them.
-                    sExistsHtml = Regex.Replace(sExistsHtml, strExistsPattern, rSaveBuilder + "$1");  // the one of better solution
+                    sExistsHtml = Regex.Replace(sExistsHtml, strExistsPattern, rSaveBuilder.ToString().Replace("$", "$$") + "$1");  // the one of better solution
                     saveTxtFile(sSaveFile, sExistsHtml);
 
                 }
@@ -885,26 +886,26 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
 
                         case "DATE_TIME":
                             convValue = data["date_time"];
-                            DateTime.Parse(convValue);
-                            // Parses with the current culture and throws FormatException on
+                            DateTime.Parse(convValue, CultureInfo.InvariantCulture);
+                            // Parses with the invariant culture and throws FormatException on
                             // unreadable text. In a custom format "/" stands for the culture's
-                            // date separator, so the result holds slashes only where that
-                            // separator is "/". saveTo9999 finds date cells by their slashes.
-                            convValue = DateTime.Parse(convValue).ToString("yyyy/MM/dd HH:mm:ss");
+                            // date separator, so the invariant culture keeps the slashes on every
+                            // machine. saveTo9999 finds date cells by their slashes.
+                            convValue = DateTime.Parse(convValue, CultureInfo.InvariantCulture).ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                             break;
                         
 
                         case "BATTERY_DATE_TIME":
                             convValue = data["battery_date_time"];
-                            DateTime.Parse(convValue);
-                            convValue = DateTime.Parse(convValue).ToString("yyyy/MM/dd HH:mm:ss");
+                            DateTime.Parse(convValue, CultureInfo.InvariantCulture);
+                            convValue = DateTime.Parse(convValue, CultureInfo.InvariantCulture).ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                             break;
 
 
                         case "SYSTEM_DATE_TIME":
                             convValue = data["system_date_time"];
-                            DateTime.Parse(convValue);
-                            convValue = DateTime.Parse(convValue).ToString("yyyy/MM/dd HH:mm:ss");
+                            DateTime.Parse(convValue, CultureInfo.InvariantCulture);
+                            convValue = DateTime.Parse(convValue, CultureInfo.InvariantCulture).ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                             break;
 
 
@@ -1417,7 +1418,7 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
                     string strExistsPattern = "(<tr id=\".{4}\">" +
                                                      ".*" +
                                                      "</tr>)";
-                    sExistsHtml = Regex.Replace(sExistsHtml, strExistsPattern, rSaveBuilder + "$1");  // the one of better solution
+                    sExistsHtml = Regex.Replace(sExistsHtml, strExistsPattern, rSaveBuilder.ToString().Replace("$", "$$") + "$1");  // the one of better solution
                     saveTxtFile(sSaveFile, sExistsHtml);
 
                 }

@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using BatteryTester_BT1100hd.DeviceDataConverter;
 using Xunit;
 
@@ -69,6 +71,7 @@ namespace BatteryTester_BT1100hd.Tests
         {
             string sSaved = Path.Combine(Path.GetTempPath(), "battery-report-import.html");
             battery.saveReportToFile(Page(battery, BATTERY_C, BATTERY_B, BATTERY_A));
+            Assert.True(battery.editDataByArray("0003", "cost $1"));
             File.Copy(StoredPath(battery), sSaved, true);
             File.Delete(StoredPath(battery));
             battery.saveReportToFile(Page(battery, BATTERY_C, BATTERY_X));
@@ -76,6 +79,7 @@ namespace BatteryTester_BT1100hd.Tests
             Assert.Equal("SUCCEED", TestType.importReportByString(sSaved));
 
             Assert.Equal(new[] { "0004 VINA", "0003 VINB", "0002 VINX", "0001 VINC" }, StoredRows(battery));
+            Assert.Matches("<tr id=\"0004\">[^\\n]*?value=\"cost \\$1\"", battery.getReportHTML());
         }
 
         [Fact]
@@ -116,9 +120,11 @@ namespace BatteryTester_BT1100hd.Tests
         public void DeleteRenumbersTheRestAndRemovesAnEmptiedReport()
         {
             battery.saveReportToFile(Page(battery, BATTERY_C, BATTERY_B, BATTERY_A));
+            Assert.True(battery.editDataByArray("0003", "cost $1"));
 
             battery.deleteDataByArray(new[] { "0002" });
             Assert.Equal(new[] { "0002 VINA", "0001 VINC" }, StoredRows(battery));
+            Assert.Matches("<tr id=\"0002\">[^\\n]*?value=\"cost \\$1\"", battery.getReportHTML());
 
             battery.deleteDataByArray(new[] { "0002", "0001" });
             Assert.False(File.Exists(StoredPath(battery)));
@@ -151,6 +157,16 @@ namespace BatteryTester_BT1100hd.Tests
             Assert.Equal("N/A", Cell(sBattery, "BATTERY_CHARGED"));
             Assert.Equal("Above 0°C", Cell(battery.ConvertRawData("1,0,12.65,2,0,0550,530,4.52,1,1,1,96,88,>0,2026/12/01 10:20:30,V"), "TEMP"));
             Assert.Equal("550", Cell(battery.ConvertRawData("1,0,12.65,2,0,0550,530,4.52,1,1,1,96,88,<0,2026/12/01 10:20:30,V"), "SET_CCA"));
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("2026/12/01 10:20:30", Cell(battery.ConvertRawData("1,0,12.65,2,0,0550,530,4.52,1,1,1,96,88,25,2026/12/01 10:20:30,V"), "DATE_TIME"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             string sSystem = TestType.systemTestFor2400.ConvertRawData("2,3,0,9.80,1500,2,--.--,1,0.20,2,0,0,2026/12/01 10:20:30,VINS");
             Assert.Equal("No Reading", Cell(sSystem, "CRANKING_VOLTAGE_State"));
