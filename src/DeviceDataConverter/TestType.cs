@@ -339,8 +339,7 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
 
             if (!System.IO.File.Exists(existPath))
             {
-                string sExistPath = "file not exists in folder , path = " + existPath;
-                Logger.i(sExistPath);
+                Logger.i("file not exists in folder , path = " + existPath);
             }
 
             string sExistsHtml = getReportHTML();
@@ -725,7 +724,7 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
                 saveTxtFile(existPath, sExistsHtml);
                 return true;
             }
-            catch (Exception exm)
+            catch (Exception)
             {
                 Logger.e("insert mark error");
                 return false;
@@ -746,8 +745,7 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
             {
                 if (!System.IO.File.Exists(sFilePath))
                 {
-                    string sExistPath = "file not exists in folder , path = " + sFilePath;
-                    Logger.i(sExistPath);
+                    Logger.i("file not exists in folder , path = " + sFilePath);
                     return "FORMAT_NO_SUPPORT";
                 }
 
@@ -760,11 +758,10 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
                 // tag, but the captured type keeps its case for the dictionary lookup.
                 String sMatchPatternReportHtml = "<landaren type=\"(.*)\"/>";
                 Regex scanTypeRegex = new Regex(sMatchPatternReportHtml, RegexOptions.IgnoreCase);
-                MatchCollection mtchCollection_ReportHtml = scanTypeRegex.Matches(sScanReportHtml.ToString());
+                MatchCollection mtchCollection_ReportHtml = scanTypeRegex.Matches(sScanReportHtml);
                 if (mtchCollection_ReportHtml.Count != 1)
                 {
-                    string sExistPath = "file not allow format , path = " + sFilePath;
-                    Logger.i(sExistPath);
+                    Logger.i("file not allow format , path = " + sFilePath);
                     return "FORMAT_NO_SUPPORT";
                 }
 
@@ -772,46 +769,41 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
 
                 if (oGroups.Count != 2)
                 {
-                    string sExistPath = "file not allow format detail, path = " + sFilePath;
-                    Logger.i(sExistPath);
+                    Logger.i("file not allow format detail, path = " + sFilePath);
                     return "FORMAT_NO_SUPPORT";
                 }
 
-                string show1 = oGroups[1].Value;
+                string sReportType = oGroups[1].Value;
                 // An unknown type throws KeyNotFoundException here, which the catch below turns
                 // into "FORMAT_NO_SUPPORT".
-                sLocalHtml = Functions.createApplicationFolder() + dicTypeNameFor2400[show1].saveFileName;
+                sLocalHtml = Functions.createApplicationFolder() + dicTypeNameFor2400[sReportType].saveFileName;
                 if (sLocalHtml == null)
                 {
                     return "FORMAT_NO_SUPPORT";
                 }
 
-                dicTypeNameFor2400[show1].saveReportToFile(sScanReportHtml);
+                dicTypeNameFor2400[sReportType].saveReportToFile(sScanReportHtml);
 
                 return "SUCCEED";
             }
-            catch (KeyNotFoundException km)
+            catch (KeyNotFoundException)
             {
-                string sExistPath = "unknown test type, go check <landaren type = ?> in html, path = " + sFilePath;
-                Logger.i(sExistPath);
+                Logger.i("unknown test type, go check <landaren type = ?> in html, path = " + sFilePath);
                 return "FORMAT_NO_SUPPORT";
             }
-            catch (SecurityException km)
+            catch (SecurityException)
             {
-                string sExistPath = "file permission not allow , path = " + sFilePath;
-                Logger.i(sExistPath);
+                Logger.i("file permission not allow , path = " + sFilePath);
                 return "FORMAT_NO_SUPPORT";
             }
-            catch (System.IO.IOException km)
+            catch (System.IO.IOException)
             {
-                string sExistPath = "read file exception, path = " + sFilePath;
-                Logger.i(sExistPath);
+                Logger.i("read file exception, path = " + sFilePath);
                 return "KNOW_ERROR";
             }
-            catch (Exception exm)
+            catch (Exception)
             {
-                string sExistPath = "other exception, path = " + sFilePath;
-                Logger.i(sExistPath);
+                Logger.i("other exception, path = " + sFilePath);
                 return "KNOW_ERROR";
             }
         }
