@@ -454,7 +454,7 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
                     // ++iProcessCountAmount is an int but dAcount is a double, so the division
                     // keeps its fraction and only the final cast truncates. Row 1 of 3 reports 33,
                     // row 2 reports 66 and row 3 reports 100.
-                    int iProcess = (int)((double)((++iProcessCountAmount) / dAcount) * 100);
+                    int iProcess = (int)((++iProcessCountAmount) / dAcount * 100);
                     didProcessImportData(iProcess);
                 }
 
@@ -580,13 +580,13 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
 
                             string strResortTrContext = m.Groups[0].Value;
 
-                            string ss = iCreateIdmark.ToString();
-                            ss = ss.PadLeft(4, '0');
+                            string strNumberStr = iCreateIdmark.ToString();
+                            strNumberStr = strNumberStr.PadLeft(4, '0');
                             Regex rIdRegex = new Regex(sIdReplacePattern, RegexOptions.IgnoreCase);
 
                             MatchCollection rIdCollection = rIdRegex.Matches(strResortTrContext);
                             string strRowWillResert = Regex.Replace(rIdCollection[0].ToString(), sIdReplacePattern, "$1<{@NUMBER}>$3<{@NUMBER}>$5$6$7<{@NUMBER}>");
-                            strRowWillResert = strRowWillResert.Replace("<{@NUMBER}>", ss);
+                            strRowWillResert = strRowWillResert.Replace("<{@NUMBER}>", strNumberStr);
                             strResortTrContext = strResortTrContext.Replace(rIdCollection[0].ToString(), strRowWillResert);
 
                             rSaveBuilder.Insert(0, strResortTrContext);
@@ -596,7 +596,7 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
                         // Skipped duplicates count toward progress too, so it still reaches 100.
                         if (didProcessImportData != null)
                         {
-                            int iProcess = (int)((double)((++iProcessCountAmount) / dAcount) * 100);
+                            int iProcess = (int)((++iProcessCountAmount) / dAcount * 100);
                             didProcessImportData(iProcess);
                         }
 
@@ -659,7 +659,6 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
         {
 
             UInt16 iLastId = 0;
-            UInt16 iStartCreateId = 1;
 
             string sExistHtml = getReportHTML();
             string sPattern = "<td>(\\d{4})</td>";
@@ -669,8 +668,7 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
             {
                 if (sRegex.GetGroupNames().Count() != 2)
                 {
-                    String sLog = "BatteryTester.DataConverter | BatteryResourceManagement | data count is not equal 2";
-                    Console.WriteLine(sLog);
+                    Console.WriteLine("BatteryTester.DataConverter | BatteryResourceManagement | data count is not equal 2");
                 }
                 // Groups["1"] is numbered group 1, the digits.
                 iLastId = Convert.ToUInt16(m.Groups["1"].Value);
@@ -1386,13 +1384,13 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
                             string strResortTrContext = m.Groups[0].Value;
                             strResortTrContext = strResortTrContext.Replace(rSearchCollection[0].ToString(), strFindDateTime);
 
-                            string ss = iCreateIdmark.ToString();
-                            ss = ss.PadLeft(4, '0');
+                            string strNumberStr = iCreateIdmark.ToString();
+                            strNumberStr = strNumberStr.PadLeft(4, '0');
                             Regex rIdRegex = new Regex(sIdReplacePattern, RegexOptions.IgnoreCase);
 
                             MatchCollection rIdCollection = rIdRegex.Matches(strResortTrContext);
                             string strRowWillResert = Regex.Replace(rIdCollection[0].ToString(), sIdReplacePattern, "$1<{@NUMBER}>$3<{@NUMBER}>$5$6<{@NUMBER}>$8$9<{@NUMBER}>");
-                            strRowWillResert = strRowWillResert.Replace("<{@NUMBER}>", ss);
+                            strRowWillResert = strRowWillResert.Replace("<{@NUMBER}>", strNumberStr);
                             strResortTrContext = strResortTrContext.Replace(rIdCollection[0].ToString(), strRowWillResert);
 
                             rSaveBuilder.Insert(0, strResortTrContext);
@@ -1401,7 +1399,7 @@ namespace BatteryTester_BT1100hd.DeviceDataConverter
                         }
                         if (didProcessImportData != null)
                         {
-                            int iProcess = (int)((double)((++iProcessCountAmount) / dAcount) * 100);
+                            int iProcess = (int)((++iProcessCountAmount) / dAcount * 100);
                             didProcessImportData(iProcess);
                         }
 
